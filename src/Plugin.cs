@@ -256,6 +256,8 @@ namespace RoundsLanRejoin
                     _published = null;      // A new room is a new master to publish for.
                     Log.LogInfo("[REJOIN] in room '" + name + "' on " + (Ref.GetStatic(pn, "ServerAddress") ?? "?"));
                 }
+                bool inMatch;
+                CurrentLevel(out inMatch);          // Keeps SavedLevel on the map seen here.
                 string s = "in room '" + name + "'";
                 // While a rejoin runs, its progress messages own the status line and are not
                 // overwritten here.
@@ -299,9 +301,12 @@ namespace RoundsLanRejoin
                 var props = MatchSnapshot.ToProperties(inMatch, level);
                 var m = room.GetType().GetMethod("SetCustomProperties");
                 if (m == null) return;
+                // The library takes its own Hashtable type, so the properties are copied into one.
+                var table = (IDictionary)Activator.CreateInstance(m.GetParameters()[0].ParameterType);
+                foreach (DictionaryEntry e in props) table[e.Key] = e.Value;
                 // Reflection needs every parameter passed explicitly. The two nulls fill the
                 // optional ones.
-                m.Invoke(room, new object[] { props, null, null });
+                m.Invoke(room, new object[] { table, null, null });
                 // Recorded only after the call returns, so a publish that throws is tried again a
                 // second later.
                 _published = sig;
@@ -571,9 +576,8 @@ namespace RoundsLanRejoin
                 if (inst == null) return -1;
                 inMatch = Ref.Get(inst, "currentMap") != null;
                 int id = CurrentLevelId();
-                // This is the only place SavedLevel is written. It therefore follows the map only
-                // while something calls CurrentLevel: Publish on the master, once a second, and
-                // the player-left prefix.
+                // This is the only place SavedLevel is written. TrackRoom calls it every frame in a
+                // room, so SavedLevel follows the map seen on this client.
                 if (id >= 0) SavedLevel = id;
                 return id;
             }
