@@ -52,11 +52,11 @@ public class MapManager : MonoBehaviour
 
     private void Awake() { instance = this; }
 
-    public void LoadLevelFromID(int ID, bool onlyMaster = false, bool callInImidetly = false)
+    public void LoadLevelFromID(int levelID, bool onlyMaster = false, bool immediately = false)
     {
-        currentLevelID = ID;
-        currentMap = "map " + ID;
-        Console.WriteLine("[GAME] MapManager.LoadLevelFromID(" + ID + "): map " + ID + " loaded");
+        currentLevelID = levelID;
+        currentMap = "map " + levelID;
+        Console.WriteLine("[GAME] MapManager.LoadLevelFromID(" + levelID + "): map " + levelID + " loaded");
     }
 
     internal void Unload()
@@ -89,7 +89,11 @@ public class PlayerManager : MonoBehaviour, IMatchmakingCallbacks
         PhotonNetwork.AddCallbackTarget(this);
     }
 
-    public void OnLeftRoom() { players.Clear(); }
+    public void OnLeftRoom()
+    {
+        Console.WriteLine("[GAME] PlayerManager: the networked players are destroyed");
+        players.Clear();
+    }
 }
 
 public class PlayerAssigner : MonoBehaviour
