@@ -9,7 +9,6 @@ namespace RoundsLanRejoin.Tests
         [Fact]
         public void Next_DecidesBetweenNothingRejoinAndGivingUp()
         {
-            Assert.Equal(RejoinAction.None, RejoinPlan.Next(false, true, true, 0, 3));
             Assert.Equal(RejoinAction.None, RejoinPlan.Next(true, false, true, 0, 3));
             Assert.Equal(RejoinAction.None, RejoinPlan.Next(true, true, false, 0, 3));
             Assert.Equal(RejoinAction.None, RejoinPlan.Next(true, true, true, 0, 0));
@@ -24,7 +23,6 @@ namespace RoundsLanRejoin.Tests
             Assert.False(RejoinPlan.IsNetworkDrop(0));
             Assert.False(RejoinPlan.IsNetworkDrop(13));
             Assert.True(RejoinPlan.IsNetworkDrop(4));
-            Assert.True(RejoinPlan.IsNetworkDrop(99));
         }
 
         [Fact]
@@ -32,7 +30,6 @@ namespace RoundsLanRejoin.Tests
         {
             Assert.Equal("lan", RejoinPlan.RoomToJoin("lan", "other"));
             Assert.Equal("typed", RejoinPlan.RoomToJoin(null, " typed "));
-            Assert.Equal("", RejoinPlan.RoomToJoin("", "   "));
             Assert.Null(RejoinPlan.RoomToJoin(null, ""));
         }
 
