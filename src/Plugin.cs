@@ -129,6 +129,8 @@ namespace RoundsLanRejoin
                 if (!File.Exists(path)) return;
                 // The second argument, false, keeps the file from being saved as it is opened.
                 var other = new ConfigFile(path, false);
+                // Nor does Bind save it: that file belongs to the LAN mod and stays as it wrote it.
+                other.SaveOnConfigSet = false;
                 // The fallbacks, an empty address and port 0, mark values that are missing. Only a
                 // non-empty address or a positive port replaces this plugin's own entries.
                 var a = other.Bind("Server", "Address", "", "(read from ROUNDS LAN Photon)");
@@ -256,6 +258,9 @@ namespace RoundsLanRejoin
                     _published = null;      // A new room is a new master to publish for.
                     Log.LogInfo("[REJOIN] in room '" + name + "' on " + (Ref.GetStatic(pn, "ServerAddress") ?? "?"));
                 }
+                // Back in the same room after a rejoin gave up: the count starts again, so the next
+                // drop is rejoined.
+                else if (!_rejoining && Attempts >= MaxAttempts.Value) Attempts = 0;
                 bool inMatch;
                 CurrentLevel(out inMatch);          // Keeps SavedLevel on the map seen here.
                 string s = "in room '" + name + "'";
@@ -462,9 +467,11 @@ namespace RoundsLanRejoin
                 Log.LogInfo("[REJOIN] room says: " + (snap.InMatch ? "a match is running" : "no match published")
                     + ", map " + (snap.HasLevel ? level.ToString() : "unknown"));
 
+                // A room that says no match is running is left in its lobby, whatever map is known.
                 // When the room properties carry no level, the level that was in
                 // force before the disconnect stands in for it.
-                if (!snap.HasLevel && SavedLevel >= 0) level = SavedLevel;
+                if (props != null && props.Contains(MatchKeys.InMatch) && !snap.InMatch) level = -1;
+                else if (!snap.HasLevel && SavedLevel >= 0) level = SavedLevel;
             }
             catch (Exception e) { Log.LogWarning("[REJOIN] could not read the match state: " + e.Message); }
 
@@ -512,8 +519,8 @@ namespace RoundsLanRejoin
         /// </summary>
         private void Fail(string why)
         {
-            // This counter is also reset to zero by TrackRoom on entering a new room, by a
-            // successful rejoin, and by every panel button.
+            // This counter is also reset to zero by TrackRoom on entering a new room or coming back
+            // into one after giving up, by a successful rejoin, and by every panel button.
             Attempts++;
             Log.LogWarning("[REJOIN] attempt " + Attempts + " failed: " + why);
 

@@ -76,6 +76,9 @@ namespace BepInEx.Configuration
         private readonly IniData _data;
         private readonly Dictionary<string, string> _descriptions = new Dictionary<string, string>();
 
+        // Off, Bind and setting a value change only what is held here, and the file stays as it is.
+        public bool SaveOnConfigSet { get; set; } = true;
+
         public ConfigFile(string configPath, bool saveOnInit)
         {
             _path = configPath;
@@ -103,7 +106,7 @@ namespace BepInEx.Configuration
         {
             _data[section][key] = value is bool ? value.ToString().ToLowerInvariant()
                                                 : Convert.ToString(value, CultureInfo.InvariantCulture);
-            Save();
+            if (SaveOnConfigSet) Save();
         }
 
         private void Save()

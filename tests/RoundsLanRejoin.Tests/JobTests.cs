@@ -98,6 +98,10 @@ namespace RoundsLanRejoin.Tests
             string noSpawn = Host.Run(script, Cfg, "[Match]\nAutoSpawn = false\n").After("> drop");
             Assert.Contains("LoadLevelFromID(7)", noSpawn);
             Assert.DoesNotContain("player is created", noSpawn);
+
+            string lobby = Host.Run(MasterOfMatch + "leave alice\nwait 2\ndrop ClientTimeout\nwait 30\n").After("> drop");
+            Assert.Contains("no map to load", lobby);
+            Assert.DoesNotContain("LoadLevelFromID", lobby);
         }
 
         [Fact]
@@ -112,10 +116,12 @@ namespace RoundsLanRejoin.Tests
         [Fact]
         public void Retries_GiveUpAfterMaxAttemptsOrSucceedOnceTheServerIsBack()
         {
-            var gaveUp = Host.Run(Joined + "server down\ndrop ClientTimeout\nwait 90\npanel\n");
+            var gaveUp = Host.Run(Joined + "server down\ndrop ClientTimeout\nwait 90\npanel\n"
+                + "server up 127.0.0.1 5055\nconnect 127.0.0.1 5055\njoin lan\nwait 1\ndrop ClientTimeout\nwait 30\n");
             Assert.Equal(3, Regex.Matches(gaveUp.Output, @"attempt \d failed: no answer from 127\.0\.0\.1:5055").Count);
             Assert.Contains("[GAME] NetworkConnectionHandler.NetworkRestart", gaveUp.After("giving up"));
             Assert.Contains("| state: gave up after 3 attempt(s)", gaveUp.Of("panel")[0]);
+            Assert.Contains("-> Rejoin", gaveUp.Of("drop ClientTimeout")[1]);
 
             string back = Host.Run(Joined + "server down\ndrop ClientTimeout\nwait 16\nserver up 127.0.0.1 5055\nwait 30\n").After("> drop");
             Assert.Contains("attempt 1 failed", back);
