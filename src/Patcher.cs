@@ -21,7 +21,7 @@ namespace RoundsLanRejoin
         internal static int PatchAll()
         {
             // Both prefixes are registered under this one Harmony id.
-            var harmony = new Harmony("galrelor.rounds.rejoin");
+            var harmony = new Harmony(Plugin.Guid);
 
             int patched = 0;
             if (PatchDisconnect(harmony)) patched++;

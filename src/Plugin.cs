@@ -156,7 +156,7 @@ namespace RoundsLanRejoin
                 if (!Enabled.Value) return true;
                 if (_leaveExpected) return true;          // The player asked to leave.
 
-                int code = 0;
+                int code = RejoinPlan.CauseNone;
                 try
                 {
                     if (__args != null && __args.Length != 0 && __args[0] != null)
