@@ -7,7 +7,7 @@ namespace RoundsLanRejoin
     ///
     /// It is written down as Room custom properties so the host carries it
     /// through every roster change, and clients copy it down. The host's live
-    /// PhotonNetwork.room is gone the instant our own connection drops, so this
+    /// PhotonNetwork.CurrentRoom is gone the instant our own connection drops, so this
     /// snapshot is the rejoining host's only record of the match it was in.
     ///
     /// Pure on purpose: it can be built by hand without going near Photon.

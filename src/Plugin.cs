@@ -148,7 +148,7 @@ namespace RoundsLanRejoin
         // Disconnection handling.
         // =================================================================
 
-        // Runs before PhotonNetwork.OnDisconnectedFromPhoton.
+        // Runs before NetworkConnectionHandler.OnDisconnected.
         internal static bool OnDisconnectedPrefix(object[] __args)
         {
             try
@@ -187,7 +187,7 @@ namespace RoundsLanRejoin
             }
         }
 
-        // Runs before PhotonNetwork.OnPlayerLeftRoom.
+        // Runs before NetworkConnectionHandler.OnPlayerLeftRoom.
         internal static bool OnPlayerLeftRoomPrefix(object[] __args)
         {
             try
@@ -554,10 +554,10 @@ namespace RoundsLanRejoin
         {
             try
             {
-                Type ncl = Ref.Find("NetworkConnectionHandler");
-                object inst = (ncl == null) ? null : Ref.GetStatic(ncl, "instance");
-                var m = (ncl == null) ? null
-                    : ncl.GetMethod("NetworkRestart", BindingFlags.Public | BindingFlags.Instance, null, Type.EmptyTypes, null);
+                Type nch = Ref.Find("NetworkConnectionHandler");
+                object inst = (nch == null) ? null : Ref.GetStatic(nch, "instance");
+                var m = (nch == null) ? null
+                    : nch.GetMethod("NetworkRestart", BindingFlags.Public | BindingFlags.Instance, null, Type.EmptyTypes, null);
                 // NetworkRestart is preferred. A plain Photon disconnect is used only when the
                 // handler or its method cannot be found.
                 if (inst != null && m != null) { m.Invoke(inst, null); return; }
